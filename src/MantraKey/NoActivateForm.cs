@@ -34,7 +34,7 @@ namespace MantraKey
 
         protected static Label MakeLabel(string text, float size, FontStyle style, Color color, int maxWidth)
         {
-            return new Label
+            return new WrapLabel
             {
                 Text = text,
                 AutoSize = true,
@@ -43,6 +43,15 @@ namespace MantraKey
                 Font = new Font("Myanmar Text", size, style),
                 ForeColor = color
             };
+        }
+
+        // PreferredSize يلتف عند MaximumSize (Mono يقيس سطراً واحداً بدونه)
+        sealed class WrapLabel : Label
+        {
+            public override Size GetPreferredSize(Size proposed)
+            {
+                return base.GetPreferredSize(proposed == Size.Empty ? MaximumSize : proposed);
+            }
         }
 
         protected static Label MakeClose(Action close)
