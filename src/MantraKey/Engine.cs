@@ -162,11 +162,10 @@ namespace MantraKey
             if (vk == VK_OEM_2 && !shift)
             {
                 if (slash == null) return false;
-                if (slash == "") Send("၊");
-                else if (slash == "၊") { Back(); Send("။"); }
-                else if (slash == "။") { Back(); Send("..."); }
-                else Send(".");
-                slash = slash == "" ? "၊" : slash == "၊" ? "။" : slash == "။" ? "..." : slash + ".";
+                string next = slash == "" ? "၊" : slash == "၊" ? "။" : slash == "။" ? "..." : slash + ".";
+                if (slash == "၊" || slash == "။") { Back(); Send(next); }
+                else Send(next.Substring(slash.Length)); // النقاط تُضاف ولا تُستبدل
+                slash = next;
                 swallowed.Add(vk);
                 return true;
             }
