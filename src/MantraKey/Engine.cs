@@ -158,6 +158,9 @@ namespace MantraKey
 
             if (!down) return swallowed.Remove(vk);
 
+            // مفتاح آخر والرقم ما زال مضغوطاً: يُرسل الرقم أولاً ليبقى الترتيب
+            if (digit != 0 && !digitSent) { Send(((char)digit).ToString()); digitSent = true; }
+
             // بعد نص ميانماري: ၊ ثم ။ ثم ... ثم نقطة إضافية مع كل ضغطة
             if (vk == VK_OEM_2 && !shift)
             {

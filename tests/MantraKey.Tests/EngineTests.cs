@@ -53,6 +53,8 @@ namespace MantraKey.Tests
         {
             string script = Tap('1') + "down 32\nwait 300\ndown 32\nwait 300\ndown 32\nup 32\n" + Shift + Tap('3') + ShiftUp;
             Assert.Equal("1၂", Type(new Engine(), script));
+            // rollover: the next key goes down before the digit comes up
+            Assert.Equal("1က2 ", Type(new Engine(), "down 31\ndown 46\nup 31\nup 46\ndown 32\ndown 20\nup 32\nup 20\n"));
         }
 
         [Fact]
