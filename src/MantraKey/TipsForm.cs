@@ -31,8 +31,8 @@ namespace MantraKey
         private TipsForm()
         {
             float s = Win.DpiScale();
-            int ep(int v) => (int)Math.Round(v * s);
-            bodyW = ep(560);
+            int Px(int v) => (int)Math.Round(v * s);
+            bodyW = Px(560);
 
             Text = "မန်တရာကီး";
             Icon = App.AppIcon(new System.Drawing.Size(32, 32));
@@ -51,7 +51,7 @@ namespace MantraKey
                 WrapContents = false,
                 AutoSize = true,
                 AutoSizeMode = WinForms.AutoSizeMode.GrowAndShrink,
-                Padding = new System.Windows.Forms.Padding(ep(30), ep(22), ep(30), ep(22)),
+                Padding = new System.Windows.Forms.Padding(Px(30), Px(22), Px(30), Px(22)),
                 Location = System.Drawing.Point.Empty
             };
             Controls.Add(flow);
@@ -63,7 +63,7 @@ namespace MantraKey
                     + "ENG (English)"
                     + " ထားမှသာ အလုပ်လုပ်ပါတယ်။\nTaskbar ညာဘက်အောက်မှာ ENG မဟုတ်ရင် Windows + Space နှိပ်ပြီး ENG ကို ရွေးပါ။");
             Add("ENG မရှိရင် : Settings > Time & Language > Language မှာ English (United States) ကို ထည့်ပါ။",
-                10f, System.Drawing.FontStyle.Regular, Gray, ep(2));
+                10f, System.Drawing.FontStyle.Regular, Gray, Px(2));
 
             Heading("CapsLock  :  က / A");
             BodyText("CapsLock ကို နှိပ်တိုင်း မြန်မာ (က) နဲ့ အင်္ဂလိပ် (A) ကြား ပြောင်းပါတယ်။");
@@ -98,15 +98,15 @@ namespace MantraKey
 
             Add("ဒီစာမျက်နှာကို taskbar ရှိ မန်တရာကီး အိုင်ကွန်ကို right-click နှိပ်ပြီး\n"
                 + "\"အသုံးပြုနည်း ပြန်ကြည့်ရန်\" မှာ ပြန်ကြည့်နိုင်ပါတယ်။", 10f,
-                System.Drawing.FontStyle.Regular, Gray, ep(40));
+                System.Drawing.FontStyle.Regular, Gray, Px(40));
 
             var btn = new WinForms.Button
             {
                 Text = "သိပြီ",
                 Font = new System.Drawing.Font("Myanmar Text", 12f, System.Drawing.FontStyle.Bold),
                 ForeColor = Dark,
-                Size = new System.Drawing.Size(ep(140), ep(44)),
-                Margin = new System.Windows.Forms.Padding(0, ep(16), 0, 0)
+                Size = new System.Drawing.Size(Px(140), Px(44)),
+                Margin = new System.Windows.Forms.Padding(0, Px(16), 0, 0)
             };
             btn.Click += delegate { Close(); };
             flow.Controls.Add(btn);
@@ -137,7 +137,7 @@ namespace MantraKey
         private void BodyText(string text) => Add(text, 11f, System.Drawing.FontStyle.Regular, Body, (int)(2 * Win.DpiScale()));
 
         /// <summary>A mantra sample: the keys, then the sample with the marked parts in red.</summary>
-        private void Mantra(string keys, params (string text, bool vowel)[] segs)
+        private void Mantra(string keys, params (string text, bool marked)[] segs)
         {
             var row = new WinForms.FlowLayoutPanel
             {
@@ -146,7 +146,7 @@ namespace MantraKey
                 Margin = new System.Windows.Forms.Padding((int)(12 * Win.DpiScale()), (int)(4 * Win.DpiScale()), 0, 0)
             };
             row.Controls.Add(Piece(keys, Gray, (int)(100 * Win.DpiScale())));
-            foreach (var seg in segs) row.Controls.Add(Piece(seg.text, seg.vowel ? Red : Dark, 0));
+            foreach (var seg in segs) row.Controls.Add(Piece(seg.text, seg.marked ? Red : Dark, 0));
             flow.Controls.Add(row);
         }
 
