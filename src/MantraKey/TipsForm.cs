@@ -43,7 +43,7 @@ namespace MantraKey
             AutoScaleMode = WinForms.AutoScaleMode.None;
             TopMost = true;
             KeyPreview = true;
-            KeyDown += (o, e) => { if (e.KeyCode == System.Windows.Forms.Keys.Escape) Close(); };
+            KeyDown += (o, e) => { if (e.KeyCode == WinForms.Keys.Escape) Close(); };
 
             flow = new WinForms.FlowLayoutPanel
             {
@@ -51,7 +51,7 @@ namespace MantraKey
                 WrapContents = false,
                 AutoSize = true,
                 AutoSizeMode = WinForms.AutoSizeMode.GrowAndShrink,
-                Padding = new System.Windows.Forms.Padding(Px(30), Px(22), Px(30), Px(22)),
+                Padding = new WinForms.Padding(Px(30), Px(22), Px(30), Px(22)),
                 Location = System.Drawing.Point.Empty
             };
             Controls.Add(flow);
@@ -106,7 +106,7 @@ namespace MantraKey
                 Font = new System.Drawing.Font("Myanmar Text", 12f, System.Drawing.FontStyle.Bold),
                 ForeColor = Dark,
                 Size = new System.Drawing.Size(Px(140), Px(44)),
-                Margin = new System.Windows.Forms.Padding(0, Px(16), 0, 0)
+                Margin = new WinForms.Padding(0, Px(16), 0, 0)
             };
             btn.Click += delegate { Close(); };
             flow.Controls.Add(btn);
@@ -127,7 +127,7 @@ namespace MantraKey
                 UseMnemonic = false,
                 Font = new System.Drawing.Font("Myanmar Text", size, style),
                 ForeColor = color,
-                Margin = new System.Windows.Forms.Padding(0, top, 0, 0)
+                Margin = new WinForms.Padding(0, top, 0, 0)
             };
             flow.Controls.Add(l);
             return l;
@@ -143,7 +143,7 @@ namespace MantraKey
             {
                 AutoSize = true,
                 WrapContents = false,
-                Margin = new System.Windows.Forms.Padding((int)(12 * Win.DpiScale()), (int)(4 * Win.DpiScale()), 0, 0)
+                Margin = new WinForms.Padding((int)(12 * Win.DpiScale()), (int)(4 * Win.DpiScale()), 0, 0)
             };
             row.Controls.Add(Piece(keys, Gray, (int)(100 * Win.DpiScale())));
             foreach (var seg in segs) row.Controls.Add(Piece(seg.text, seg.marked ? Red : Dark, 0));
@@ -157,8 +157,8 @@ namespace MantraKey
                 Text = text,
                 AutoSize = true,
                 UseMnemonic = false,
-                Margin = System.Windows.Forms.Padding.Empty,
-                Padding = System.Windows.Forms.Padding.Empty,
+                Margin = WinForms.Padding.Empty,
+                Padding = WinForms.Padding.Empty,
                 MinimumSize = new System.Drawing.Size(minWidth, 0),
                 Font = new System.Drawing.Font("Myanmar Text", 12f, System.Drawing.FontStyle.Bold),
                 ForeColor = color
@@ -173,7 +173,7 @@ namespace MantraKey
             {
                 AutoSize = true,
                 WrapContents = false,
-                Margin = new System.Windows.Forms.Padding((int)(12 * s), (int)(6 * s), 0, 0)
+                Margin = new WinForms.Padding((int)(12 * s), (int)(6 * s), 0, 0)
             };
             foreach (var p in pairs)
             {
@@ -183,7 +183,7 @@ namespace MantraKey
                     AutoSize = true,
                     Font = new System.Drawing.Font("Myanmar Text", 11f, System.Drawing.FontStyle.Bold),
                     ForeColor = Gray,
-                    Margin = new System.Windows.Forms.Padding(0, (int)(3 * s), (int)(6 * s), 0)
+                    Margin = new WinForms.Padding(0, (int)(3 * s), (int)(6 * s), 0)
                 });
                 row.Controls.Add(new WinForms.Label
                 {
@@ -191,7 +191,7 @@ namespace MantraKey
                     AutoSize = true,
                     Font = new System.Drawing.Font("Myanmar Text", 13f, System.Drawing.FontStyle.Bold),
                     ForeColor = Dark,
-                    Margin = new System.Windows.Forms.Padding(0, 0, (int)(22 * s), 0)
+                    Margin = new WinForms.Padding(0, 0, (int)(22 * s), 0)
                 });
             }
             flow.Controls.Add(row);
