@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Timer = System.Threading.Timer;
 
 namespace MantraKey
 {
@@ -10,7 +9,7 @@ namespace MantraKey
     {
         public readonly NoticeItem Item;
         private readonly NoticeCenter center;
-        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+        private readonly Timer timer = new Timer();
 
         public NoticeCard(NoticeCenter center, NoticeItem item, string groupText)
         {
