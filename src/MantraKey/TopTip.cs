@@ -33,8 +33,8 @@ namespace MantraKey
             Controls.Add(label);
             ClientSize = new Size(label.Width + p * 2, label.Height + p * 2);
 
-            Rectangle wa = W.Screen.PrimaryScreen.Bounds;
-            Location = new Point(wa.Left + (wa.Width - Width) / 2, wa.Top + wa.Height / 2 + (int)Math.Round(wa.Height * 0.2));
+            Rectangle screen = W.Screen.PrimaryScreen.Bounds;
+            Location = new Point(screen.Left + (screen.Width - Width) / 2, screen.Top + screen.Height / 2 + (int)Math.Round(screen.Height * 0.2));
         }
 
         protected override bool ShowWithoutActivation => true;
