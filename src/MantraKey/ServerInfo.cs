@@ -73,11 +73,11 @@ namespace MantraKey
 
         private static string Download()
         {
-            System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             using (var wc = new TimeoutWebClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.UserAgent] = "MantraKey/" + Current?.ToString();
+                wc.Headers[HttpRequestHeader.UserAgent] = "MantraKey/" + Current;
                 return wc.DownloadString(StatusUrl + "?t=" + DateTime.UtcNow.Ticks); // bust caches
             }
         }
@@ -94,7 +94,7 @@ namespace MantraKey
             }
             var info = new StatusInfo();
             if (root.TryGetValue("version", out object v) && v is string vs
-                && System.Version.TryParse(vs.TrimStart('v'), out Version raw))
+                && Version.TryParse(vs.TrimStart('v'), out Version raw))
             {
                 info.Version = new Version(raw.Major, raw.Minor, Math.Max(0, raw.Build));
             }
