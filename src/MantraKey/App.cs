@@ -173,10 +173,9 @@ namespace MantraKey
 
         void ApplyMenu()
         {
-            bool ex = expired;
             foreach (var it in new[] { itemOn, itemOff, itemIndicator, itemHudAuto, itemTips, itemNotices, itemCheckUpdate })
-                it.Enabled = !ex;
-            itemUpgrade.Visible = !license.IsValid && (ex || betaStep > 0);
+                it.Enabled = !expired;
+            itemUpgrade.Visible = !license.IsValid && (expired || betaStep > 0);
             itemUpgrade.Enabled = itemCode.Enabled = itemFeedback.Enabled = itemExit.Enabled = true;
             itemCode.Visible = CodeEntryEnabled;
         }
