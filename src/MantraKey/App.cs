@@ -19,8 +19,8 @@ namespace MantraKey
         readonly NotifyIcon tray = new NotifyIcon();
         readonly Control invoker = new Control(); // للاستدعاء من خيط خلفي
         readonly NoticeCenter notices = new NoticeCenter();
-        readonly System.Windows.Forms.Timer statusTimer = new System.Windows.Forms.Timer();
-        readonly System.Windows.Forms.Timer betaTimer = new System.Windows.Forms.Timer();
+        readonly Timer statusTimer = new Timer();
+        readonly Timer betaTimer = new Timer();
 
         public static App Current { get; private set; }
         public bool Expired { get { return expired; } }
