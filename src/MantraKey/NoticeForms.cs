@@ -125,13 +125,12 @@ namespace MantraKey
                     clickables.Add(link);
                     blockHeight += Px(2) + link.PreferredSize.Height;
                 }
-                NoticeItem captured = item;
                 foreach (Control c in clickables)
                 {
                     c.Cursor = Cursors.Hand;
                     c.MouseDown += delegate (object o, MouseEventArgs e)
                     {
-                        if (e.Button == MouseButtons.Left) center.Open(captured);
+                        if (e.Button == MouseButtons.Left) center.Open(item);
                     };
                 }
                 y += blockHeight + Px(12);
