@@ -133,6 +133,9 @@ namespace MantraKey
             if (!On || Held(VK_CONTROL) || Held(VK_MENU) || Held(VK_LWIN) || Held(VK_RWIN)) return false;
             bool shift = Held(VK_SHIFT);
 
+            // مفتاح آخر والرقم ما زال مضغوطاً: يُرسل الرقم أولاً ليبقى الترتيب
+            if (down && digit != 0 && !digitSent && (vk != digit || shift)) { Send(((char)digit).ToString()); digitSent = true; }
+
             // نقرة قصيرة: 1 2 3، ضغط مطوّل: ၁ ၂ ၃
             if (vk >= '0' && vk <= '9' && !shift)
             {
@@ -143,7 +146,6 @@ namespace MantraKey
                 }
                 else if (down)
                 {
-                    if (digit != 0 && !digitSent) Send(((char)digit).ToString());
                     digit = vk;
                     digitSince = now;
                     digitSent = false;
@@ -157,9 +159,6 @@ namespace MantraKey
             }
 
             if (!down) return swallowed.Remove(vk);
-
-            // مفتاح آخر والرقم ما زال مضغوطاً: يُرسل الرقم أولاً ليبقى الترتيب
-            if (digit != 0 && !digitSent) { Send(((char)digit).ToString()); digitSent = true; }
 
             // بعد نص ميانماري: ၊ ثم ။ ثم ... ثم نقطة إضافية مع كل ضغطة
             if (vk == VK_OEM_2 && !shift)
